@@ -66,7 +66,7 @@ namespace BelteVel {
             JObject session = JObject.Parse(post("/v1/installer/sign-in", "{}"));
             string id = (string)session["session"];
             DateTime expires = now().AddSeconds((int)session["expires_in"]);
-            int interval = Math.Max(1, (int)session["interval"]) * 1000;
+            int interval = (int)session["interval"] * 1000;
             open((string)session["url"]);
             string poll = new JObject(new JProperty("session", id)).ToString();
             while (true) {
