@@ -37,7 +37,7 @@ namespace BelteVel {
     }
 
     public static class AccountSetup {
-        private const string Variable = "VIDEO_UNDERSTANDING_API_KEY";
+        internal const string Variable = "VIDEO_UNDERSTANDING_API_KEY";
 
         private static string CredentialPath(string home) { return Path.Combine(home, ".midatec", "credentials.json"); }
 

@@ -63,7 +63,7 @@ namespace BelteVel {
                 string table = "[mcp_servers." + Skill + "]";
                 if (Array.Exists(toml.Split('\n'), delegate(string line) { return line.Trim() == table; })) result.Preserved.Add(config + " " + table);
                 else {
-                    string entry = table + "\nurl = \"" + mcp + "\"\nbearer_token_env_var = \"VIDEO_UNDERSTANDING_API_KEY\"\n";
+                    string entry = table + "\nurl = \"" + mcp + "\"\nbearer_token_env_var = \"" + AccountSetup.Variable + "\"\n";
                     Write(config, Encoding.UTF8.GetBytes((toml.Length == 0 ? "" : toml.TrimEnd() + "\n\n") + entry), backup, result);
                 }
             }
@@ -75,7 +75,7 @@ namespace BelteVel {
                 if (servers == null) { servers = new JObject(); root["mcpServers"] = servers; }
                 if (servers[Skill] != null) result.Preserved.Add(config + " mcpServers." + Skill);
                 else {
-                    servers[Skill] = new JObject(new JProperty("type", "http"), new JProperty("url", mcp), new JProperty("headers", new JObject(new JProperty("Authorization", "Bearer ${VIDEO_UNDERSTANDING_API_KEY}"))));
+                    servers[Skill] = new JObject(new JProperty("type", "http"), new JProperty("url", mcp), new JProperty("headers", new JObject(new JProperty("Authorization", "Bearer ${" + AccountSetup.Variable + "}"))));
                     Write(config, Encoding.UTF8.GetBytes(root.ToString(Formatting.Indented)), backup, result);
                 }
             }
