@@ -124,7 +124,7 @@ namespace BelteVel {
             sideBody.ForeColor = Color.FromArgb(180, 185, 193);
             side.Controls.Add(sideBody);
             Label[] steps = { step1, step2, step3 };
-            for (int i = 0; i < 3; i++) {
+            for (int i = 0; i < steps.Length; i++) {
                 steps[i].SetBounds(32, 447 + i * 40, 224, 30);
                 steps[i].Font = new Font("Segoe UI", 10F, FontStyle.Bold);
                 side.Controls.Add(steps[i]);
@@ -226,7 +226,7 @@ namespace BelteVel {
             phase = 4; detailText = ""; UpdateState();
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += delegate {
-                SignedInAccount signed = AccountSetup.SignIn(new SetupPost(ChatGptConnection.Post), delegate(string url) {
+                SignedInAccount signed = AccountSetup.SignIn(ChatGptConnection.Post, delegate(string url) {
                     try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
                     catch (Exception) { }
                     BeginInvoke(new Action(delegate { detailText = ST[1] + "\r\n\r\n" + url; details.Visible = true; }));
