@@ -242,7 +242,6 @@ namespace BelteVel {
             worker.RunWorkerAsync();
         }
 
-
         private void Fail(string message) { detailText = T[10] + "\r\n" + message; phase = 3; details.Visible = true; UpdateState(); }
 
         private void Complete() {
@@ -255,7 +254,5 @@ namespace BelteVel {
             } catch (Exception ex) { detailText = T[10] + "\r\n" + ex.Message; phase = 3; }
             finally { details.Visible = true; UpdateState(); }
         }
-
-
     }
 }
